@@ -202,12 +202,13 @@ internal sealed class MainForm : Form
             if (_protector.IsActive())
             {
                 _protector.Disable();
+                // Cleared so that RefreshUi, which writes its hint only when the text is empty,
+                // replaces the last count.
+                _detail.Text = "";
             }
             else
             {
                 var count = _protector.Enable();
-                // Disable does not reset this text, so the last count stays shown; RefreshUi
-                // writes its hint only when the text is empty.
                 _detail.Text = $"{count} domaines pub bloqués (filtre hosts local).";
             }
         }
