@@ -12,7 +12,9 @@ internal static class AccountApi
 {
     public const string BaseUrl = "https://rennevik.example";
 
-    public const string GatewayUrl = "https://rennevik.example/api/gateway.php";
+    // RENNEVIK_GATEWAY_URL, when set, points the client at another gateway, such as a local stand-in.
+    public static string GatewayUrl =>
+        Environment.GetEnvironmentVariable("RENNEVIK_GATEWAY_URL") ?? "https://rennevik.example/api/gateway.php";
 
     public const string PrivacyUrl = "https://rennevik.example/privacy.php";
 

@@ -71,9 +71,10 @@ internal sealed class AccountForm : Form
         };
 
         _info.Left = 24;
-        _info.Top = 90;
+        _info.Top = 86;
         _info.Width = 430;
-        _info.Height = 44;
+        // Three lines (name, Gmail, access state), ending where "Nom complet" starts.
+        _info.Height = 54;
         _info.ForeColor = Color.FromArgb(153, 246, 228);
 
         AddLabeledField(_lblName, _name, "Nom complet", 140);
@@ -207,6 +208,9 @@ internal sealed class AccountForm : Form
         _lblCode.Visible = !registered;
         _code.Visible = !registered;
         _register.Visible = !registered;
+        // Registered, _error moves into the space of the hidden sign-up controls, so it no longer
+        // covers _refresh.
+        _error.Top = registered ? 300 : 470;
 
         _pay.Visible = registered;
         _refresh.Visible = registered;
