@@ -9,6 +9,8 @@ public sealed class AccountStoreTests : IDisposable
 
     public void Dispose() => _scratch.Dispose();
 
+    private string AccountFile => Path.Combine(_scratch.Dir, "data", "RenneVik", "account.json");
+
     [Fact]
     public void Save_then_Load_gives_the_same_profile_and_fingerprint()
     {
@@ -16,7 +18,7 @@ public sealed class AccountStoreTests : IDisposable
         AccountStore.Save(saved);
 
         var loaded = AccountStore.Load();
-        Assert.True(File.Exists(Path.Combine(_scratch.Dir, "data", "RenneVik", "account.json")));
+        Assert.True(File.Exists(AccountFile));
         Assert.StartsWith("win-", saved.Fingerprint);
         Assert.Equal(saved.Fingerprint, loaded.Fingerprint);
         Assert.Equal(("Ana Lu", "ana@gmail.com", true, "2027-01-01"),
@@ -28,9 +30,8 @@ public sealed class AccountStoreTests : IDisposable
     {
         Assert.StartsWith("win-", AccountStore.Load().Fingerprint);
 
-        var path = Path.Combine(_scratch.Dir, "data", "RenneVik", "account.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, "{ not json");
+        Directory.CreateDirectory(Path.GetDirectoryName(AccountFile)!);
+        File.WriteAllText(AccountFile, "{ not json");
         var fresh = AccountStore.Load();
         Assert.Equal("", fresh.Gmail);
         Assert.StartsWith("win-", fresh.Fingerprint);

@@ -14,9 +14,10 @@ public sealed class Gateway : IDisposable
     public Gateway()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "gateway.py")))
+        string Script() => Path.Combine(dir.FullName, "stubs", "gateway.py");
+        while (!File.Exists(Script()))
             dir = dir.Parent ?? throw new FileNotFoundException("stubs/gateway.py");
-        _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir.FullName, "stubs", "gateway.py")}\" 0")
+        _process = Process.Start(new ProcessStartInfo("python3", $"\"{Script()}\" 0")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
