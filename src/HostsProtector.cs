@@ -128,7 +128,9 @@ internal sealed class HostsProtector
             };
             // Waits at most 5 seconds, and failures are ignored because hosts has already been
             // written.
-            Process.Start(p)?.WaitForExit(5000);
+            // Disposed so the process handle is released at once rather than at finalization.
+            using var flush = Process.Start(p);
+            flush?.WaitForExit(5000);
         }
         catch { /* best-effort */ }
     }
