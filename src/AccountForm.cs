@@ -29,11 +29,11 @@ internal sealed class AccountForm : Form
     private readonly CheckBox _privacy = new();
     private readonly Label _info = new();
     private readonly Label _error = new();
-    private readonly Button _sendCode = new();
-    private readonly Button _register = new();
-    private readonly Button _pay = new();
-    private readonly Button _refresh = new();
-    private readonly Button _continue = new();
+    private readonly Button _sendCode;
+    private readonly Button _register;
+    private readonly Button _pay;
+    private readonly Button _refresh;
+    private readonly Button _continue;
     private readonly LinkLabel _privacyLink = new();
 
     public AccountForm(AccountProfile profile)
@@ -101,8 +101,6 @@ internal sealed class AccountForm : Form
             catch { }
         };
 
-        // Replaces the button created by the field initializer; readonly fields may be reassigned
-        // in a constructor.
         _sendCode = MakeButton("Envoyer le code à mon Gmail", 340, Color.FromArgb(30, 41, 59), Color.White);
         _sendCode.Click += (_, _) => DoSendCode();
 
